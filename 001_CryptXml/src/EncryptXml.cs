@@ -1,0 +1,124 @@
+using GostCryptography.Base;
+using GostCryptography.Gost_28147_89;
+using GostCryptography.Xml;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Xml;
+using System;
+using System.Collections.Generic;
+
+namespace CryptXml {
+
+	public class EncryptXml {
+
+        public static void Encrypt(XmlElement element, X509Certificate2 certificateMy, X509Certificate2 certificateFss) {
+            // 1. Создаем новый экземпляр класса GostEncryptedXml
+            var encryptedXml = new GostEncryptedXml();
+
+            // 2. Создаем новый экземпляр класса GostSymmetricAlgorithm, представляющего алгоритм симметричного шифрования на основе ГОСТ 28147-89
+            using (var сipherGost = new Gost_28147_89_SymmetricAlgorithm())
+            {
+                // 3. Шифруем данные переданного элемента
+                // Если вам нужно зашифровать не только содержимое элемента, но и сам элемент, передайте в качестве третьего аргумента 'true'
+                byte[] encryptedData = encryptedXml.EncryptData(element, сipherGost, false);
+
+                // 4. Шифруем симметричный ключ
+                // 4.1. Получаем ключ получателя из сертификата
+                GostAsymmetricAlgorithm publicKey = (GostAsymmetricAlgorithm)certificateFss.GetPublicKeyAlgorithm();
+
+                //4.2. Выполняем шифрования
+                // В следующей строке в качестве первого аргумента укажите симметричный алгоритм
+                // в качестве второго - асимметричный(публичный ключ получателя)
+                byte[] encryptedKey = GostEncryptedXml.EncryptKey(сipherGost, publicKey);
+
+                // 5. Создаем и инициализируем экземпляр класса EncryptedData
+                var encryptedData2 = new EncryptedData();
+                // 5.1. Устанавливаем Id элемента EncryptedData
+                encryptedData2.Id = "EncryptedElement";
+                // 5.2. Устанавливаем тип элемента EncryptedData
+                // В данном случае это 'http://www.w3.org/2001/04/xmlenc#Content', поскольку мы зашифровали только содержимое элемента.
+                // Если третий параметр метода 'EncryptData' был равен true, в той же строке установите тип как 'http://www.w3.org/2001/04/xmlenc#Element';
+                encryptedData2.Type = EncryptedXml.XmlEncElementContentUrl;
+                // 5.3. Устанавливаем алгоритм шифрования, который мы использовали для шифрования данных
+                encryptedData2.EncryptionMethod = new EncryptionMethod(сipherGost.AlgorithmName);
+                // 5.4. Устанавливаем зашифрованное содержимое элемента
+                encryptedData2.CipherData.CipherValue = encryptedData;
+                // 5.5. Инициализируем KeyInfo
+                encryptedData2.KeyInfo = new KeyInfo();
+
+                // 6. Создаем и инициализируем экземпляр класса EncryptedKey
+                var encryptedKey2 = new EncryptedKey();
+                // 6.1. Устанавливаем зашифрованный симметричный ключ
+                encryptedKey2.CipherData = new CipherData(encryptedKey);
+                // 6.2. Устанавливаем алгоритм, который мы использовали для шифрования симметричного ключа
+                encryptedKey2.EncryptionMethod = new EncryptionMethod("urn:ietf:params:xml:ns:cpxmlsec:algorithms:gost28147");
+                // 6.3. Добавляем информацию об открытом ключе отправителя в виде сертификата X509
+                var issuerSerial = new KeyInfoX509Data(certificateMy);
+                encryptedKey2.KeyInfo.AddClause(issuerSerial);
+
+                // 8. Добавляем KeyInfoEncryptedKey, который представляет собой EncryptedKey для EncryptedData
+                encryptedData2.KeyInfo.AddClause(new KeyInfoEncryptedKey(encryptedKey2));
+
+                // 9. Заменяем переданный element его зашифрованной версией
+                GostEncryptedXml.ReplaceElement(element, encryptedData2, false);
+            }
+        }
+
+        public static XmlElement EncryptXmlDocument(XmlElement element, IEnumerable<X509Certificate2> certificates)
+        {
+            GostCryptography.Config.GostCryptoConfig.ProviderType_2012_512 = GostCryptography.Base.ProviderType.CryptoPro_2012_512;
+            // 1. Создаем новый экземпляр класса GostEncryptedXml
+            var encryptedXml = new GostEncryptedXml();
+
+            // 2. Создаем и инициализируем экземпляр класса EncryptedData
+            var encryptedElement = new EncryptedData();
+            // 2.1. Устанавливаем Id элемента EncryptedData
+            encryptedElement.Id = "EncryptedElement1";
+            // 2.2. Устанавливаем тип элемента EncryptedData            
+            encryptedElement.Type = EncryptedXml.XmlEncElementUrl;
+
+            encryptedElement.KeyInfo = new KeyInfo();
+            // 3. Создаем новый экземпляр класса GostSymmetricAlgorithm, представляющего алгоритм симметричного шифрования на основе ГОСТ 28147-89
+            using (var сipherGost = new Gost_28147_89_SymmetricAlgorithm())
+            {
+                // 2.3. Устанавливаем алгоритм шифрования, который мы использовали для шифрования данных
+                encryptedElement.EncryptionMethod = new EncryptionMethod(сipherGost.AlgorithmName);
+
+                // 3. Шифруем данные переданного элемента
+                // Если вам нужно зашифровать не только содержимое элемента, но и сам элемент, передайте в качестве третьего аргумента 'true'
+                byte[] encryptedData = encryptedXml.EncryptData(element, сipherGost, false);
+
+                foreach (var certificate in certificates)
+                {
+                    // 4. Шифруем симметричный ключ
+                    // 4.1. Получаем ключ получателя из сертификата
+                    GostAsymmetricAlgorithm publicKey = (GostAsymmetricAlgorithm)certificate.GetPublicKeyAlgorithm();
+
+                    //4.2. Выполняем шифрования
+                    // В следующей строке в качестве первого аргумента укажите симметричный алгоритм
+                    // в качестве второго - асимметричный(публичный ключ получателя)
+                    byte[] encryptedKey = GostEncryptedXml.EncryptKey(сipherGost, publicKey);
+
+                    // 6. Создаем и инициализируем экземпляр класса EncryptedKey
+                    var encryptedKey2 = new EncryptedKey();
+                    // 6.1. Устанавливаем зашифрованный симметричный ключ
+                    encryptedKey2.CipherData = new CipherData(encryptedKey);
+                    encryptedKey2.EncryptionMethod = new EncryptionMethod("urn:ietf:params:xml:ns:cpxmlsec:algorithms:kw-cp");
+                    
+                    encryptedKey2.AddReference(new DataReference { Uri = "#" + encryptedElement.Id });
+                    encryptedKey2.KeyInfo.AddClause(new KeyInfoX509Data(certificate));
+					
+                    // 8. Добавляем KeyInfoEncryptedKey, который представляет собой EncryptedKey для EncryptedData
+					encryptedElement.KeyInfo.AddClause(new KeyInfoEncryptedKey(encryptedKey2));
+                }
+                encryptedElement.CipherData.CipherValue = encryptedData;
+
+            }
+
+            // 9. Заменяем переданный element его зашифрованной версией
+            GostEncryptedXml.ReplaceElement(element, encryptedElement, false);
+            return element;
+        }
+	}
+}
