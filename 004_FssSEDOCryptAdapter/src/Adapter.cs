@@ -1,6 +1,5 @@
 namespace FssSEDO.Crypt.Adapter
 {
-    using FssSEDO.Crypt.Client;
     using System;
     using System.Collections.Generic;
     using System.Runtime.InteropServices;

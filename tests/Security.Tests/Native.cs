@@ -1,0 +1,83 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Xml;
+using Xunit;
+
+namespace Security.Tests
+{
+	public unsafe delegate bool GetResultCall(int handle, IntPtr buffer, int* bufferSize);
+
+	public delegate int GetErrorCall(int handle, IntPtr buffer, int bufferSize);
+
+	/// <summary>
+	/// The native caller's side: sample certificates by name, results and errors read back as C++ reads them.
+	/// </summary>
+	public static unsafe class Native
+	{
+		public static X509Certificate2 Certificate(string name)
+		{
+			return X509CertificateLoader.LoadCertificateFromFile(Path.Combine(AppContext.BaseDirectory, "containers", name + ".cer"));
+		}
+
+		/// <summary>
+		/// GetResult asked for the size first, then for the copy.
+		/// </summary>
+		public static string Result(GetResultCall getResult, int handle)
+		{
+			var size = 0;
+			Assert.True(getResult(handle, IntPtr.Zero, &size));
+			var buffer = new char[size];
+			fixed (char* pointer = buffer)
+				Assert.True(getResult(handle, (IntPtr)pointer, &size));
+			return new string(buffer);
+		}
+
+		public static string Error(GetErrorCall getError, int handle)
+		{
+			var buffer = new char[getError(handle, IntPtr.Zero, 0)];
+			fixed (char* pointer = buffer)
+				getError(handle, (IntPtr)pointer, buffer.Length);
+			return new string(buffer);
+		}
+
+		public static XmlDocument Load(string xml)
+		{
+			var document = new XmlDocument { PreserveWhitespace = true };
+			document.LoadXml(xml);
+			return document;
+		}
+
+		public static XmlNamespaceManager Names(XmlDocument document)
+		{
+			var names = new XmlNamespaceManager(document.NameTable);
+			names.AddNamespace("ds", SignedXml.XmlDsigNamespaceUrl);
+			names.AddNamespace("enc", EncryptedXml.XmlEncNamespaceUrl);
+			names.AddNamespace("soap", "http://schemas.xmlsoap.org/soap/envelope/");
+			names.AddNamespace("wsse", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd");
+			names.AddNamespace("wsu", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd");
+			return names;
+		}
+
+		/// <summary>
+		/// The session key recovered with the fss certificate (003's GetDecryptionKey) decrypts the
+		/// CipherValue: IV first, then GOST 28147-89 in the mode and padding EncryptedXml uses.
+		/// </summary>
+		public static string DecryptForFss(XmlElement encryptedDataElement)
+		{
+			var encryptedData = new EncryptedData();
+			encryptedData.LoadXml(encryptedDataElement);
+			using (var key = FssSEDO.Crypt.Encryption.GetDecryptionKey(encryptedData, Certificate("fss")))
+			{
+				var cipher = encryptedData.CipherData.CipherValue;
+				key.IV = cipher[..8];
+				key.Mode = CipherMode.CBC;
+				key.Padding = PaddingMode.ISO10126;
+				using (var decryptor = key.CreateDecryptor())
+					return System.Text.Encoding.UTF8.GetString(decryptor.TransformFinalBlock(cipher, 8, cipher.Length - 8));
+			}
+		}
+	}
+}
