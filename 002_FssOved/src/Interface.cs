@@ -307,7 +307,7 @@ namespace FssOved
 					var regNum = new string(pchRegNum);
 					if (!regNum.Any())
 					{
-						new Exception("Отсутствует регистрационный номер");
+						throw new Exception("Отсутствует регистрационный номер");
 					}
 
 					X509Certificate2 certMy = null;
@@ -479,7 +479,7 @@ namespace FssOved
 					var regNum = new string(pchRegNum);
 					if (!regNum.Any())
 					{
-						new Exception("Отсутствует регистрационный номер");
+						throw new Exception("Отсутствует регистрационный номер");
 					}
 
 					var certMy = new X509Certificate2(certMyContext);
