@@ -41,7 +41,6 @@ namespace GostCryptography.Gost_28147_89
 		{
 			KeySizeValue = 256;
 			BlockSizeValue = 64;
-			FeedbackSizeValue = 64;
 			LegalKeySizesValue = new[] { new KeySizes(256, 256, 0) };
 			LegalBlockSizesValue = new[] { new KeySizes(64, 64, 0) };
 		}
@@ -95,7 +94,6 @@ namespace GostCryptography.Gost_28147_89
 			{
 				case CipherMode.ECB: mode = new EcbBlockCipher(engine); break;
 				case CipherMode.CBC: mode = new CbcBlockCipher(engine); break;
-				case CipherMode.CFB: mode = new CfbBlockCipher(engine, 64); break;
 				default: throw new CryptographicException("Unsupported cipher mode " + Mode);
 			}
 			IBufferedCipher cipher;
@@ -104,8 +102,7 @@ namespace GostCryptography.Gost_28147_89
 				case PaddingMode.None: cipher = new BufferedBlockCipher(mode); break;
 				case PaddingMode.PKCS7: cipher = new PaddedBufferedBlockCipher(mode, new Pkcs7Padding()); break;
 				case PaddingMode.ISO10126: cipher = new PaddedBufferedBlockCipher(mode, new ISO10126d2Padding()); break;
-				case PaddingMode.ANSIX923: cipher = new PaddedBufferedBlockCipher(mode, new X923Padding()); break;
-				default: cipher = new PaddedBufferedBlockCipher(mode, new ZeroBytePadding()); break;
+				default: throw new CryptographicException("Unsupported padding " + Padding);
 			}
 			var parameters = KeyParameters(key, CipherOid);
 			cipher.Init(forEncryption, Mode == CipherMode.ECB ? parameters : new ParametersWithIV(parameters, iv));

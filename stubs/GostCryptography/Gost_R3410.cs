@@ -53,12 +53,6 @@ namespace GostCryptography.Gost_R3410
 			Init();
 		}
 
-		internal Gost_R3410_2012_256_AsymmetricAlgorithm(ECPublicKeyParameters publicKey)
-		{
-			PublicKey = publicKey;
-			Init();
-		}
-
 		private void Init()
 		{
 			KeySizeValue = 256;
@@ -73,8 +67,6 @@ namespace GostCryptography.Gost_R3410
 		}
 
 		public override string SignatureAlgorithm => GostSignedXml.XmlDsigGostR3410_2012_256Url;
-
-		public override string KeyExchangeAlgorithm => KeyAlgorithmOid;
 
 		public override GostHashAlgorithm CreateHashAlgorithm()
 		{

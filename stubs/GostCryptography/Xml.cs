@@ -55,7 +55,6 @@ namespace GostCryptography.Xml
 		public GostSignatureDescription()
 		{
 			KeyAlgorithm = typeof(GostAsymmetricAlgorithm).AssemblyQualifiedName;
-			DigestAlgorithm = typeof(Gost_R3411_2012_256_HashAlgorithm).AssemblyQualifiedName;
 		}
 
 		public override HashAlgorithm CreateDigest()
