@@ -21,7 +21,8 @@ namespace GostCryptography.Base
 		public abstract GostHashAlgorithm CreateHashAlgorithm();
 
 		/// <summary>
-		/// The certificate of the key container; with checkPublicKey, null unless it carries this key.
+		/// The certificate of the key container; with checkPublicKey, null unless it carries the
+		/// container's private key.
 		/// </summary>
 		public abstract X509Certificate2 GetCertificate(bool checkPublicKey);
 

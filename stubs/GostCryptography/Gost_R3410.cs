@@ -75,7 +75,7 @@ namespace GostCryptography.Gost_R3410
 
 		public override X509Certificate2 GetCertificate(bool checkPublicKey)
 		{
-			if (certificate == null || (checkPublicKey && !ReadPublicKey(certificate).Equals(PublicKey)))
+			if (checkPublicKey && (PrivateKey == null || !PublicKey.Parameters.G.Multiply(PrivateKey.D).Equals(PublicKey.Q)))
 				return null;
 			return certificate;
 		}
