@@ -66,8 +66,7 @@ namespace CryptXml
 			var x509 = signature.SelectSingleNode(".//ds:X509Certificate", xmlNamespaceManager) as XmlElement;
 			if (x509 == null) throw new Exception("Отсутствует элемент 'X509Certificate'.");
 			// Получаем сертификат
-			var certificate = new X509Certificate2();
-			certificate.Import(Convert.FromBase64String(x509.InnerText));
+			var certificate = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(x509.InnerText));
 
 			// Создание подписи XML
 			var signedXml = new GostSignedXml(xmlDocument) {GetIdElementHandler = GetIdElement};

@@ -66,7 +66,7 @@ namespace FssSEDO.Crypt
             xmlNamespaceManager.AddNamespace("enc", Namespaces.NsEnc);
 
             var xmlNodeList = xmlDocument.SelectNodes(@"//enc:EncryptedData", xmlNamespaceManager);
-            var encryptedXml = new EncryptedXml(xmlDocument);
+            var encryptedXml = new GostEncryptedXml(xmlDocument);
 
             if (xmlNodeList != null)
             {

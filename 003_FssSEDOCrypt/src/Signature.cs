@@ -115,8 +115,7 @@ namespace FssSEDO.Crypt
             if (bodyElement == null)
                 throw new Exception("Отсутствует элемент 'Body'.");
 
-            var certificate = new X509Certificate2();
-            certificate.Import(System.Convert.FromBase64String(binarySecurityTokenElement.InnerText));
+            var certificate = X509CertificateLoader.LoadCertificate(System.Convert.FromBase64String(binarySecurityTokenElement.InnerText));
 
             var signatureXml = new GostSignedXml(bodyElement)
                 {GetIdElementHandler = new GetIdElementDelegate(GetIdElement)};

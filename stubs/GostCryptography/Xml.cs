@@ -100,6 +100,18 @@ namespace GostCryptography.Xml
 		}
 
 		/// <summary>
+		/// For gost28147 the IV is the first GOST 28147-89 block (8 bytes) of the cipher value.
+		/// </summary>
+		public override byte[] GetDecryptionIV(EncryptedData encryptedData, string symmetricAlgorithmUri)
+		{
+			if ((symmetricAlgorithmUri ?? encryptedData.EncryptionMethod?.KeyAlgorithm) != Gost_28147_89_SymmetricAlgorithm.AlgorithmNameValue)
+				return base.GetDecryptionIV(encryptedData, symmetricAlgorithmUri);
+			var iv = new byte[8];
+			System.Buffer.BlockCopy(encryptedData.CipherData.CipherValue, 0, iv, 0, iv.Length);
+			return iv;
+		}
+
+		/// <summary>
 		/// The session key wrapped for the recipient's public key (GostR3410-KeyTransport).
 		/// </summary>
 		public static byte[] EncryptKey(Gost_28147_89_SymmetricAlgorithm sessionKey, GostAsymmetricAlgorithm publicKey)

@@ -72,13 +72,35 @@ namespace Security.Tests
 			}
 		}
 
-		[Fact]
-		public void VerifySignXmlWithoutSignature()
+		private static bool VerifySignXml(int handle, string signed, out bool result)
 		{
+			result = false;
+			fixed (char* xml = signed)
+			fixed (bool* pResult = &result)
+				return Interface.VerifySignXml(handle, xml, Native.Certificate("insurer").Handle, pResult);
+		}
+
+		[Fact]
+		public void VerifySignXmlChainAndSignature()
+		{
+			Native.TrustInsurer();
 			var handle = Create();
-			bool result;
-			fixed (char* xml = Xml)
-				Assert.False(Interface.VerifySignXml(handle, xml, Native.Certificate("insurer").Handle, &result));
+			string signed, signedByFss;
+			fixed (char* xml = Xml, container = "fss", empty = "")
+			{
+				Assert.True(Interface.SignXml(handle, xml, Native.Certificate("insurer").Handle));
+				signed = Native.Result(Interface.GetResult, handle);
+				Assert.True(Interface.SignXml2(handle, xml, container, empty));
+				signedByFss = Native.Result(Interface.GetResult, handle);
+			}
+			Assert.True(VerifySignXml(handle, signed, out var result));
+			Assert.True(result);
+			Assert.True(VerifySignXml(handle, signed.Replace("<Number>42", "<Number>43"), out result));
+			Assert.False(result);
+
+			Assert.False(VerifySignXml(handle, signedByFss, out _));
+			Assert.Contains("Цепочка не прошла проверку", Native.Error(Interface.GetError, handle));
+			Assert.False(VerifySignXml(handle, Xml, out _));
 			Assert.Contains("Отсутствует элемент 'Signature'.", Native.Error(Interface.GetError, handle));
 		}
 
@@ -87,7 +109,6 @@ namespace Security.Tests
 		{
 			var document = Native.Load(Xml);
 			var element = (XmlElement)document.SelectSingleNode("/Report/Text");
-			var plain = element.OuterXml;
 			EncryptXml.Encrypt(element, Native.Certificate("insurer"), Native.Certificate("fss"));
 
 			var names = Native.Names(document);
@@ -96,7 +117,8 @@ namespace Security.Tests
 			Assert.Equal("urn:ietf:params:xml:ns:cpxmlsec:algorithms:gost28147", encryptedData.SelectSingleNode("enc:EncryptionMethod/@Algorithm", names).Value);
 			Assert.Equal(Convert.ToBase64String(Native.Certificate("insurer").RawData), encryptedData.SelectSingleNode(".//enc:EncryptedKey//ds:X509Certificate", names).InnerText);
 			Assert.DoesNotContain("секрет", document.OuterXml);
-			Assert.Equal(plain, Native.DecryptForFss(encryptedData));
+			FssSEDO.Crypt.Encryption.Decrypt(document, Native.Certificate("fss"));
+			Assert.Equal(Native.Load(Xml).OuterXml, document.OuterXml);
 		}
 
 		[Fact]
@@ -114,7 +136,8 @@ namespace Security.Tests
 			Assert.Equal(Convert.ToBase64String(Native.Certificate("fss").RawData), keys[1].SelectSingleNode(".//ds:X509Certificate", names).InnerText);
 			Assert.Equal("#EncryptedElement1", keys[1].SelectSingleNode("enc:ReferenceList/enc:DataReference/@URI", names).Value);
 			Assert.DoesNotContain("секрет", document.OuterXml);
-			Assert.Equal(plain, Native.DecryptForFss(encryptedData));
+			FssSEDO.Crypt.Encryption.Decrypt(document, Native.Certificate("fss"));
+			Assert.Equal(plain, document.OuterXml);
 		}
 	}
 }

@@ -95,8 +95,9 @@ namespace Security.Tests
 			Assert.Equal(actor, security.SelectSingleNode("wsse:BinarySecurityToken/@wsu:Id", names).Value);
 			Assert.Equal("#REGNO_" + RegNum, security.SelectSingleNode("ds:Signature/ds:SignedInfo/ds:Reference/@URI", names).Value);
 
+			Native.TrustInsurer();
 			fixed (char* xml = request)
-				Assert.True(Interface.VerifySign(handle, xml, false));
+				Assert.True(Interface.VerifySign(handle, xml, true));
 			var tampered = request.Replace("62.01", "62.02");
 			fixed (char* xml = tampered)
 				Assert.False(Interface.VerifySign(handle, xml, false));

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Xml;
@@ -62,21 +61,14 @@ namespace Security.Tests
 		}
 
 		/// <summary>
-		/// The session key recovered with the fss certificate (003's GetDecryptionKey) decrypts the
-		/// CipherValue: IV first, then GOST 28147-89 in the mode and padding EncryptedXml uses.
+		/// The sample insurer certificate made a trust anchor (CurrentUser Root store); fss stays untrusted.
 		/// </summary>
-		public static string DecryptForFss(XmlElement encryptedDataElement)
+		public static void TrustInsurer()
 		{
-			var encryptedData = new EncryptedData();
-			encryptedData.LoadXml(encryptedDataElement);
-			using (var key = FssSEDO.Crypt.Encryption.GetDecryptionKey(encryptedData, Certificate("fss")))
+			using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
 			{
-				var cipher = encryptedData.CipherData.CipherValue;
-				key.IV = cipher[..8];
-				key.Mode = CipherMode.CBC;
-				key.Padding = PaddingMode.ISO10126;
-				using (var decryptor = key.CreateDecryptor())
-					return System.Text.Encoding.UTF8.GetString(decryptor.TransformFinalBlock(cipher, 8, cipher.Length - 8));
+				store.Open(OpenFlags.ReadWrite);
+				store.Add(Certificate("insurer"));
 			}
 		}
 	}

@@ -122,20 +122,39 @@ namespace Security.Tests
 			Assert.Equal("urn:ietf:params:xml:ns:cpxmlsec:algorithms:gost28147", encryptedData.SelectSingleNode("enc:EncryptionMethod/@Algorithm", names).Value);
 			Assert.Equal(Convert.ToBase64String(Native.Certificate("fss").RawData), encryptedData.SelectSingleNode(".//enc:EncryptedKey//ds:X509Certificate", names).InnerText);
 			Assert.DoesNotContain("секрет", document.OuterXml);
-			Assert.Equal(Native.Load(Xml).DocumentElement.OuterXml, Native.DecryptForFss(encryptedData));
+			Encryption.Decrypt(document, Native.Certificate("fss"));
+			Assert.Equal(Native.Load(Xml).DocumentElement.OuterXml, document.SelectSingleNode("/soap:Envelope/soap:Body", names).InnerXml);
+		}
+
+		private static XmlDocument SignedEnvelope()
+		{
+			var document = Native.Load(Xml);
+			Request.Sign(document, Native.Certificate("insurer"), Native.Certificate("fss"), "1027700000000", "");
+			return document;
 		}
 
 		[Fact]
-		public void DecryptWithoutEncryptedKey()
+		public void DecryptSignedEnvelope()
 		{
-			var document = Native.Load("<m><EncryptedData xmlns=\"http://www.w3.org/2001/04/xmlenc#\"><EncryptionMethod Algorithm=\"urn:ietf:params:xml:ns:cpxmlsec:algorithms:gost28147\" /><CipherData><CipherValue>AAAAAAAAAAA=</CipherValue></CipherData></EncryptedData></m>");
-			var exception = Assert.Throws<Exception>(() => Encryption.Decrypt(document, Native.Certificate("fss")));
+			var document = SignedEnvelope();
+			var signed = document.OuterXml;
+			Envelope.Encrypt(document, Native.Certificate("fss"));
+
+			var exception = Assert.Throws<Exception>(() => Encryption.Decrypt(document, Native.Certificate("insurer")));
 			Assert.Equal("Ключ для расшифрования сообщения не найден.", exception.Message);
+			Encryption.Decrypt(document, Native.Certificate("fss"));
+			Assert.Equal(signed, document.SelectSingleNode("/soap:Envelope/soap:Body", Native.Names(document)).InnerXml);
 		}
 
 		[Fact]
-		public void VerifySignWithoutSecurity()
+		public void VerifySign()
 		{
+			Native.TrustInsurer();
+			var document = SignedEnvelope();
+			Assert.True(FssSEDO.Crypt.Signature.VerifySign(document, true));
+			document.SelectSingleNode("//*[local-name()='text']").InnerText = "изменено";
+			Assert.False(FssSEDO.Crypt.Signature.VerifySign(document, true));
+
 			var exception = Assert.Throws<Exception>(() => FssSEDO.Crypt.Signature.VerifySign(Native.Load(Xml), false));
 			Assert.Equal("Отсутствует элемент 'Security'.", exception.Message);
 		}
