@@ -16,6 +16,8 @@ namespace Security.Tests
 	/// </summary>
 	public static unsafe class Native
 	{
+		private static readonly object Stores = new object();
+
 		public static X509Certificate2 Certificate(string name)
 		{
 			return X509CertificateLoader.LoadCertificateFromFile(Path.Combine(AppContext.BaseDirectory, "containers", name + ".cer"));
@@ -62,9 +64,11 @@ namespace Security.Tests
 
 		/// <summary>
 		/// The sample insurer certificate made a trust anchor (CurrentUser Root store); fss stays untrusted.
+		/// Test classes run in parallel, so one at a time writes the store.
 		/// </summary>
 		public static void TrustInsurer()
 		{
+			lock (Stores)
 			using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
 			{
 				store.Open(OpenFlags.ReadWrite);
