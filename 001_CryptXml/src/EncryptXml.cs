@@ -20,7 +20,7 @@ namespace CryptXml {
             using (var сipherGost = new Gost_28147_89_SymmetricAlgorithm())
             {
                 // 3. Шифруем данные переданного элемента
-                // Если вам нужно зашифровать не только содержимое элемента, но и сам элемент, передайте в качестве третьего аргумента 'true'
+                // Если вам нужно зашифровать только содержимое элемента, а не сам элемент, передайте в качестве третьего аргумента 'true'
                 byte[] encryptedData = encryptedXml.EncryptData(element, сipherGost, false);
 
                 // 4. Шифруем симметричный ключ
@@ -37,9 +37,9 @@ namespace CryptXml {
                 // 5.1. Устанавливаем Id элемента EncryptedData
                 encryptedData2.Id = "EncryptedElement";
                 // 5.2. Устанавливаем тип элемента EncryptedData
-                // В данном случае это 'http://www.w3.org/2001/04/xmlenc#Content', поскольку мы зашифровали только содержимое элемента.
-                // Если третий параметр метода 'EncryptData' был равен true, в той же строке установите тип как 'http://www.w3.org/2001/04/xmlenc#Element';
-                encryptedData2.Type = EncryptedXml.XmlEncElementContentUrl;
+                // В данном случае это 'http://www.w3.org/2001/04/xmlenc#Element', поскольку мы зашифровали элемент целиком.
+                // Если третий параметр метода 'EncryptData' был равен true, в той же строке установите тип как 'http://www.w3.org/2001/04/xmlenc#Content';
+                encryptedData2.Type = EncryptedXml.XmlEncElementUrl;
                 // 5.3. Устанавливаем алгоритм шифрования, который мы использовали для шифрования данных
                 encryptedData2.EncryptionMethod = new EncryptionMethod(сipherGost.AlgorithmName);
                 // 5.4. Устанавливаем зашифрованное содержимое элемента
@@ -52,7 +52,7 @@ namespace CryptXml {
                 // 6.1. Устанавливаем зашифрованный симметричный ключ
                 encryptedKey2.CipherData = new CipherData(encryptedKey);
                 // 6.2. Устанавливаем алгоритм, который мы использовали для шифрования симметричного ключа
-                encryptedKey2.EncryptionMethod = new EncryptionMethod("urn:ietf:params:xml:ns:cpxmlsec:algorithms:gost28147");
+                encryptedKey2.EncryptionMethod = new EncryptionMethod("urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2012-256");
                 // 6.3. Добавляем информацию об открытом ключе отправителя в виде сертификата X509
                 var issuerSerial = new KeyInfoX509Data(certificateMy);
                 encryptedKey2.KeyInfo.AddClause(issuerSerial);
@@ -86,7 +86,7 @@ namespace CryptXml {
                 encryptedElement.EncryptionMethod = new EncryptionMethod(сipherGost.AlgorithmName);
 
                 // 3. Шифруем данные переданного элемента
-                // Если вам нужно зашифровать не только содержимое элемента, но и сам элемент, передайте в качестве третьего аргумента 'true'
+                // Если вам нужно зашифровать только содержимое элемента, а не сам элемент, передайте в качестве третьего аргумента 'true'
                 byte[] encryptedData = encryptedXml.EncryptData(element, сipherGost, false);
 
                 foreach (var certificate in certificates)
@@ -104,7 +104,7 @@ namespace CryptXml {
                     var encryptedKey2 = new EncryptedKey();
                     // 6.1. Устанавливаем зашифрованный симметричный ключ
                     encryptedKey2.CipherData = new CipherData(encryptedKey);
-                    encryptedKey2.EncryptionMethod = new EncryptionMethod("urn:ietf:params:xml:ns:cpxmlsec:algorithms:kw-cp");
+                    encryptedKey2.EncryptionMethod = new EncryptionMethod("urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2012-256");
                     
                     encryptedKey2.AddReference(new DataReference { Uri = "#" + encryptedElement.Id });
                     encryptedKey2.KeyInfo.AddClause(new KeyInfoX509Data(certificate));
@@ -116,9 +116,10 @@ namespace CryptXml {
 
             }
 
-            // 9. Заменяем переданный element его зашифрованной версией
+            // 9. Заменяем переданный element его зашифрованной версией и возвращаем её
+            var parentNode = element.ParentNode;
             GostEncryptedXml.ReplaceElement(element, encryptedElement, false);
-            return element;
+            return (XmlElement)parentNode.SelectSingleNode("*[@Id='" + encryptedElement.Id + "']");
         }
 	}
 }

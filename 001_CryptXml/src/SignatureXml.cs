@@ -53,7 +53,7 @@ namespace CryptXml
 			}
 		}
 
-		public static bool VerifySign(XmlDocument xmlDocument, bool chainValidation)
+		public static bool VerifySign(XmlDocument xmlDocument, bool chainValidation, X509Certificate2 signerCertificate = null)
 		{
 			// Создание Xml менеджера имен. Необходимо для поиска узла ds:Signature и X509Certificate
 			var xmlNamespaceManager = new XmlNamespaceManager(xmlDocument.NameTable);
@@ -77,8 +77,8 @@ namespace CryptXml
 			// Проверка цепочки CA сертификата можно выключить когда используются сертификаты являющиеся корневыми на данной машине
 			if (chainValidation && !certificate.Verify()) throw new Exception("Цепочка не прошла проверку");
 
-			// Проверка подписи ключом полученного сертификата. true - подпись верна, false - нет
-			return signedXml.CheckSignature(certificate, true);
+			// Проверка подписи ключом переданного сертификата подписанта, если он есть, иначе - полученного. true - подпись верна, false - нет
+			return signedXml.CheckSignature(signerCertificate ?? certificate, true);
 		}
 
 		private static XmlElement GetIdElement(XmlDocument xmlDocument, string idValue)

@@ -50,7 +50,7 @@ namespace CryptXml
                     var client = new Client();
                     if (client != null)
                     {
-                        list.Add(client);
+                        lock (list) list.Add(client);
                         // ReSharper disable once BaseObjectGetHashCodeCallInGetHashCode
                         handle = client.GetHashCode();
                     }
@@ -70,7 +70,7 @@ namespace CryptXml
             {
                 if (obj.GetType() == typeof (Client))
                 {
-                    list.Remove(obj as Client);
+                    lock (list) list.Remove(obj as Client);
                     GC.Collect();
                 }
             }
@@ -112,10 +112,11 @@ namespace CryptXml
             try
             {
                 if (bufferSize == null) throw new Exception("Неверный указатель 'bufferSize'");
+                var bufferCapacity = *bufferSize;
                 *bufferSize = client.ResultXml.Length;
                 if ((buffer.ToPointer() != null) && ((*bufferSize) > 0))
                 {
-                    Marshal.Copy(client.ResultXml.ToCharArray(0, client.ResultXml.Length), 0, buffer, *bufferSize);
+                    Marshal.Copy(client.ResultXml.ToCharArray(0, client.ResultXml.Length), 0, buffer, Math.Min(bufferCapacity, *bufferSize));
                 }
             }
             catch (Exception ex)
@@ -220,7 +221,7 @@ namespace CryptXml
 
                 var certificate = new X509Certificate2(certContext);
                 if (certificate == null) throw new Exception("Неверный указатель на объект сертификата");
-                if (SignatureXml.VerifySign(xmlDocument, true))
+                if (SignatureXml.VerifySign(xmlDocument, true, certificate))
                 {
                     *result = true;
                 }

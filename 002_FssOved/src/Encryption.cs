@@ -42,20 +42,20 @@ namespace FssOved
 				}
 
 				EncryptedXml encryptedXml = new EncryptedXml();
-				// Encrypts the root element itself, not only its content. This matches the Content
-				// type declared below only as far as the receiver tolerates it.
+				// Encrypts the root element itself, not only its content, as the Element type declared
+				// below says.
 				byte[] encryptedXML = encryptedXml.EncryptData(xmlDocument.DocumentElement, symAlg, false);
 
 				var encryptedKey = new EncryptedKey();
 				encryptedKey.CipherData = new CipherData(keyEncrypted);
-				encryptedKey.EncryptionMethod = new EncryptionMethod("urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2001");
+				encryptedKey.EncryptionMethod = new EncryptionMethod(certificateFss.PublicKey.Key is Gost3410_2012_256 ? "urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2012-256" : "urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2001");
 
 				var keyInfoX509Data = new KeyInfoX509Data(certificateMy);
 				encryptedKey.KeyInfo.AddClause(keyInfoX509Data);
 
 				var fssEncryptedData = new System.Security.Cryptography.Xml.EncryptedData()
 				{
-					Type = @"http://www.w3.org/2001/04/xmlenc#Content",
+					Type = @"http://www.w3.org/2001/04/xmlenc#Element",
 					EncryptionMethod = new EncryptionMethod("urn:ietf:params:xml:ns:cpxmlsec:algorithms:gost28147"),
 					KeyInfo = new KeyInfo(),
 				};

@@ -84,8 +84,7 @@ namespace FssOved
 						var obj = new ClientEx();
 						if (obj != null)
 						{
-							// Added without the lock that HandleToObject takes.
-							clients.Add(obj);
+							lock (clients) clients.Add(obj);
 							result = obj.GetHashCode();
 						}
 					}
@@ -104,7 +103,7 @@ namespace FssOved
 					{
 						if (obj.GetType() == typeof(ClientEx))
 						{
-							clients.Remove(obj as ClientEx);
+							lock (clients) clients.Remove(obj as ClientEx);
 						}
 					}
 					catch (Exception) { }
@@ -164,8 +163,8 @@ namespace FssOved
 			}
 
 			/// <summary>
-			/// Writes the result length through bufferSize. The copy always uses the full length,
-			/// so the caller must size the buffer from a first call with a null buffer.
+			/// bufferSize is in-out: on entry the buffer's capacity in chars, on exit the full result
+			/// length, so the caller sizes the buffer from a first call with a null buffer.
 			/// </summary>
 			unsafe public static bool GetResult(int handle, IntPtr buffer, int* bufferSize)
 			{
@@ -180,13 +179,14 @@ namespace FssOved
 				{
 					if (bufferSize == null)
 					{
-						new Exception("Неверный указатель 'bufferSize'");
+						throw new Exception("Неверный указатель 'bufferSize'");
 					}
 
+					var bufferCapacity = *bufferSize;
 					*bufferSize = obj.ResultXml.Length;
 					if (buffer != IntPtr.Zero && *bufferSize > 0)
 					{
-						Marshal.Copy(obj.ResultXml.ToCharArray(), 0, buffer, *bufferSize);
+						Marshal.Copy(obj.ResultXml.ToCharArray(), 0, buffer, Math.Min(bufferCapacity, *bufferSize));
 					}
 
 					result = true;

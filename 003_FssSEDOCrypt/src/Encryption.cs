@@ -29,7 +29,7 @@ namespace FssSEDO.Crypt
                     symmetricAlgorithm.CipherOid = "1.2.643.7.1.2.5.1.1";
                 }
 
-                key = GostEncryptedXml.EncryptKey(symmetricAlgorithm, (Gost_R3410_2012_256_AsymmetricAlgorithm)key2);
+                key = GostEncryptedXml.EncryptKey(symmetricAlgorithm, (GostAsymmetricAlgorithm)key2);
 
                 if (key == null)
                     throw new Exception();
@@ -41,13 +41,13 @@ namespace FssSEDO.Crypt
                 var encryptedKey = new EncryptedKey();
                 encryptedKey.CipherData = new CipherData(key);
 
-                encryptedKey.EncryptionMethod = new EncryptionMethod("urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2001");
+                encryptedKey.EncryptionMethod = new EncryptionMethod(key2 is Gost_R3410_2012_256_AsymmetricAlgorithm ? "urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2012-256" : "urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2001");
                 var keyInfoX509Data = new KeyInfoX509Data(certificateFss);
                 encryptedKey.KeyInfo.AddClause(keyInfoX509Data);
 
                 var encryptedData2 = new EncryptedData()
                 {
-                    Type = "http://www.w3.org/2001/04/xmlenc#Content",
+                    Type = "http://www.w3.org/2001/04/xmlenc#Element",
                     EncryptionMethod = new EncryptionMethod("urn:ietf:params:xml:ns:cpxmlsec:algorithms:gost28147"),
                     KeyInfo = new KeyInfo()
                 };

@@ -77,9 +77,7 @@ namespace FssSEDO.Crypt.Adapter
                     ClientEx client = new ClientEx();
                     if (client != null)
                     {
-                        // The add happens outside the lock that HandleToObject takes on the same
-                        // list.
-                        clients.Add(client);
+                        lock (clients) clients.Add(client);
 
                         handle = client.GetHashCode();
                     }
@@ -107,7 +105,7 @@ namespace FssSEDO.Crypt.Adapter
                     {
                         // Removing the client makes its handle unresolvable, so later calls with
                         // it return false or 0.
-                        clients.Remove(obj as ClientEx);
+                        lock (clients) clients.Remove(obj as ClientEx);
 
                         // сборка мусора
                         GC.Collect();
@@ -274,7 +272,7 @@ namespace FssSEDO.Crypt.Adapter
                 // Any() on a string tests for at least one char, i.e. a non-empty container name.
                 if (!insurerContainerName.Any())
                 {
-                    new System.Exception("Неверный параметр. Пустая строка имени котейнера");
+                    throw new System.Exception("Неверный параметр. Пустая строка имени котейнера");
                 }
                 var insurerPassword = new String(pchInsurerPassword);
                 var certEncryptResponse = new X509Certificate2(certEncryptResponseContext);

@@ -53,6 +53,7 @@ namespace Security.Tests
 			fixed (char* xml = Xml)
 				Assert.True(Interface.SignXml(handle, xml, Native.Certificate("insurer").Handle));
 			AssertSignedByInsurer(Native.Result(Interface.GetResult, handle));
+			Native.AssertCapacityKept(Interface.GetResult, handle);
 		}
 
 		[Fact]
@@ -72,12 +73,12 @@ namespace Security.Tests
 			}
 		}
 
-		private static bool VerifySignXml(int handle, string signed, out bool result)
+		private static bool VerifySignXml(int handle, string signed, out bool result, string certificate = "insurer")
 		{
 			result = false;
 			fixed (char* xml = signed)
 			fixed (bool* pResult = &result)
-				return Interface.VerifySignXml(handle, xml, Native.Certificate("insurer").Handle, pResult);
+				return Interface.VerifySignXml(handle, xml, Native.Certificate(certificate).Handle, pResult);
 		}
 
 		[Fact]
@@ -97,6 +98,8 @@ namespace Security.Tests
 			Assert.True(result);
 			Assert.True(VerifySignXml(handle, signed.Replace("<Number>42", "<Number>43"), out result));
 			Assert.False(result);
+			Assert.True(VerifySignXml(handle, signed, out result, "fss"));
+			Assert.False(result);
 
 			Assert.False(VerifySignXml(handle, signedByFss, out _));
 			Assert.Contains("Цепочка не прошла проверку", Native.Error(Interface.GetError, handle));
@@ -113,8 +116,9 @@ namespace Security.Tests
 
 			var names = Native.Names(document);
 			var encryptedData = (XmlElement)document.SelectSingleNode("/Report/enc:EncryptedData", names);
-			Assert.Equal(EncryptedXml.XmlEncElementContentUrl, encryptedData.GetAttribute("Type"));
+			Assert.Equal(EncryptedXml.XmlEncElementUrl, encryptedData.GetAttribute("Type"));
 			Assert.Equal("urn:ietf:params:xml:ns:cpxmlsec:algorithms:gost28147", encryptedData.SelectSingleNode("enc:EncryptionMethod/@Algorithm", names).Value);
+			Assert.Equal(Native.Transport2012_256, encryptedData.SelectSingleNode("ds:KeyInfo/enc:EncryptedKey/enc:EncryptionMethod/@Algorithm", names).Value);
 			Assert.Equal(Convert.ToBase64String(Native.Certificate("insurer").RawData), encryptedData.SelectSingleNode(".//enc:EncryptedKey//ds:X509Certificate", names).InnerText);
 			Assert.DoesNotContain("секрет", document.OuterXml);
 			FssSEDO.Crypt.Encryption.Decrypt(document, Native.Certificate("fss"));
@@ -126,13 +130,15 @@ namespace Security.Tests
 		{
 			var document = Native.Load(Xml);
 			var plain = document.DocumentElement.OuterXml;
-			EncryptXml.EncryptXmlDocument(document.DocumentElement, new[] { Native.Certificate("insurer"), Native.Certificate("fss") });
+			var encrypted = EncryptXml.EncryptXmlDocument(document.DocumentElement, new[] { Native.Certificate("insurer"), Native.Certificate("fss") });
+			Assert.Same(document.DocumentElement, encrypted);
 
 			var names = Native.Names(document);
 			var encryptedData = (XmlElement)document.SelectSingleNode("/enc:EncryptedData", names);
 			Assert.Equal(EncryptedXml.XmlEncElementUrl, encryptedData.GetAttribute("Type"));
 			var keys = encryptedData.SelectNodes("ds:KeyInfo/enc:EncryptedKey", names);
 			Assert.Equal(2, keys.Count);
+			Assert.Equal(Native.Transport2012_256, keys[0].SelectSingleNode("enc:EncryptionMethod/@Algorithm", names).Value);
 			Assert.Equal(Convert.ToBase64String(Native.Certificate("fss").RawData), keys[1].SelectSingleNode(".//ds:X509Certificate", names).InnerText);
 			Assert.Equal("#EncryptedElement1", keys[1].SelectSingleNode("enc:ReferenceList/enc:DataReference/@URI", names).Value);
 			Assert.DoesNotContain("секрет", document.OuterXml);

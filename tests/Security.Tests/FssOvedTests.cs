@@ -86,6 +86,7 @@ namespace Security.Tests
 		{
 			var handle = Create();
 			var request = ConfirmRequest(handle);
+			Native.AssertCapacityKept(Interface.GetResult, handle);
 			var document = Native.Load(request);
 			var names = Native.Names(document);
 			var actor = "http://okved.fss.ru/actor/insurer/" + RegNum;

@@ -18,6 +18,8 @@ namespace Security.Tests
 	{
 		private static readonly object Stores = new object();
 
+		public const string Transport2012_256 = "urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2012-256";
+
 		public static X509Certificate2 Certificate(string name)
 		{
 			return X509CertificateLoader.LoadCertificateFromFile(Path.Combine(AppContext.BaseDirectory, "containers", name + ".cer"));
@@ -34,6 +36,21 @@ namespace Security.Tests
 			fixed (char* pointer = buffer)
 				Assert.True(getResult(handle, (IntPtr)pointer, &size));
 			return new string(buffer);
+		}
+
+		/// <summary>
+		/// GetResult into a buffer of the result's length with a capacity of 10: the full length comes
+		/// back and nothing past the capacity is written.
+		/// </summary>
+		public static void AssertCapacityKept(GetResultCall getResult, int handle)
+		{
+			var full = Result(getResult, handle);
+			var buffer = new char[full.Length];
+			var size = 10;
+			fixed (char* pointer = buffer)
+				Assert.True(getResult(handle, (IntPtr)pointer, &size));
+			Assert.Equal(full.Length, size);
+			Assert.Equal(full[..10] + new string('\0', full.Length - 10), new string(buffer));
 		}
 
 		public static string Error(GetErrorCall getError, int handle)

@@ -55,17 +55,11 @@ namespace Security.Tests
 			Assert.True(Adapter.InitClient(handle));
 			fixed (char* xml = Xml)
 				Assert.True(Adapter.Encrypt(handle, xml, Native.Certificate("fss").Handle));
-			var full = Native.Result(Adapter.GetResult, handle);
-
-			var buffer = new char[10];
-			var size = buffer.Length;
-			fixed (char* pointer = buffer)
-				Assert.True(Adapter.GetResult(handle, (IntPtr)pointer, &size));
-			Assert.Equal(full.Length, size);
-			Assert.Equal(full[..10], new string(buffer));
+			Native.AssertCapacityKept(Adapter.GetResult, handle);
 
 			Adapter.DeleteObject(handle);
 			Assert.False(Adapter.InitClient(handle));
+			var size = 0;
 			Assert.False(Adapter.GetResult(handle, IntPtr.Zero, &size));
 		}
 
@@ -121,6 +115,7 @@ namespace Security.Tests
 			Assert.NotNull(document.SelectSingleNode("/soap:Envelope/soap:Header", names));
 			Assert.Equal("urn:ietf:params:xml:ns:cpxmlsec:algorithms:gost28147", encryptedData.SelectSingleNode("enc:EncryptionMethod/@Algorithm", names).Value);
 			Assert.Equal(Convert.ToBase64String(Native.Certificate("fss").RawData), encryptedData.SelectSingleNode(".//enc:EncryptedKey//ds:X509Certificate", names).InnerText);
+			Assert.Equal(Native.Transport2012_256, encryptedData.SelectSingleNode(".//enc:EncryptedKey/enc:EncryptionMethod/@Algorithm", names).Value);
 			Assert.DoesNotContain("секрет", document.OuterXml);
 			Encryption.Decrypt(document, Native.Certificate("fss"));
 			Assert.Equal(Native.Load(Xml).DocumentElement.OuterXml, document.SelectSingleNode("/soap:Envelope/soap:Body", names).InnerXml);
