@@ -17,11 +17,11 @@ namespace CryptXml {
             var encryptedXml = new GostEncryptedXml();
 
             // 2. Создаем новый экземпляр класса GostSymmetricAlgorithm, представляющего алгоритм симметричного шифрования на основе ГОСТ 28147-89
-            using (var сipherGost = new Gost_28147_89_SymmetricAlgorithm())
+            using (var cipherGost = new Gost_28147_89_SymmetricAlgorithm())
             {
                 // 3. Шифруем данные переданного элемента
                 // Если вам нужно зашифровать только содержимое элемента, а не сам элемент, передайте в качестве третьего аргумента 'true'
-                byte[] encryptedData = encryptedXml.EncryptData(element, сipherGost, false);
+                byte[] encryptedData = encryptedXml.EncryptData(element, cipherGost, false);
 
                 // 4. Шифруем симметричный ключ
                 // 4.1. Получаем ключ получателя из сертификата
@@ -30,38 +30,38 @@ namespace CryptXml {
                 //4.2. Выполняем шифрования
                 // В следующей строке в качестве первого аргумента укажите симметричный алгоритм
                 // в качестве второго - асимметричный(публичный ключ получателя)
-                byte[] encryptedKey = GostEncryptedXml.EncryptKey(сipherGost, publicKey);
+                byte[] encryptedKey = GostEncryptedXml.EncryptKey(cipherGost, publicKey);
 
                 // 5. Создаем и инициализируем экземпляр класса EncryptedData
-                var encryptedData2 = new EncryptedData();
+                var encryptedElement = new EncryptedData();
                 // 5.1. Устанавливаем Id элемента EncryptedData
-                encryptedData2.Id = "EncryptedElement";
+                encryptedElement.Id = "EncryptedElement";
                 // 5.2. Устанавливаем тип элемента EncryptedData
                 // В данном случае это 'http://www.w3.org/2001/04/xmlenc#Element', поскольку мы зашифровали элемент целиком.
                 // Если третий параметр метода 'EncryptData' был равен true, в той же строке установите тип как 'http://www.w3.org/2001/04/xmlenc#Content';
-                encryptedData2.Type = EncryptedXml.XmlEncElementUrl;
+                encryptedElement.Type = EncryptedXml.XmlEncElementUrl;
                 // 5.3. Устанавливаем алгоритм шифрования, который мы использовали для шифрования данных
-                encryptedData2.EncryptionMethod = new EncryptionMethod(сipherGost.AlgorithmName);
+                encryptedElement.EncryptionMethod = new EncryptionMethod(cipherGost.AlgorithmName);
                 // 5.4. Устанавливаем зашифрованное содержимое элемента
-                encryptedData2.CipherData.CipherValue = encryptedData;
+                encryptedElement.CipherData.CipherValue = encryptedData;
                 // 5.5. Инициализируем KeyInfo
-                encryptedData2.KeyInfo = new KeyInfo();
+                encryptedElement.KeyInfo = new KeyInfo();
 
                 // 6. Создаем и инициализируем экземпляр класса EncryptedKey
-                var encryptedKey2 = new EncryptedKey();
+                var encryptedKeyElement = new EncryptedKey();
                 // 6.1. Устанавливаем зашифрованный симметричный ключ
-                encryptedKey2.CipherData = new CipherData(encryptedKey);
+                encryptedKeyElement.CipherData = new CipherData(encryptedKey);
                 // 6.2. Устанавливаем алгоритм, который мы использовали для шифрования симметричного ключа
-                encryptedKey2.EncryptionMethod = new EncryptionMethod("urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2012-256");
+                encryptedKeyElement.EncryptionMethod = new EncryptionMethod("urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2012-256");
                 // 6.3. Добавляем информацию об открытом ключе отправителя в виде сертификата X509
-                var issuerSerial = new KeyInfoX509Data(certificateMy);
-                encryptedKey2.KeyInfo.AddClause(issuerSerial);
+                var keyInfoX509Data = new KeyInfoX509Data(certificateMy);
+                encryptedKeyElement.KeyInfo.AddClause(keyInfoX509Data);
 
                 // 8. Добавляем KeyInfoEncryptedKey, который представляет собой EncryptedKey для EncryptedData
-                encryptedData2.KeyInfo.AddClause(new KeyInfoEncryptedKey(encryptedKey2));
+                encryptedElement.KeyInfo.AddClause(new KeyInfoEncryptedKey(encryptedKeyElement));
 
                 // 9. Заменяем переданный element его зашифрованной версией
-                GostEncryptedXml.ReplaceElement(element, encryptedData2, false);
+                GostEncryptedXml.ReplaceElement(element, encryptedElement, false);
             }
         }
 
@@ -80,14 +80,14 @@ namespace CryptXml {
 
             encryptedElement.KeyInfo = new KeyInfo();
             // 3. Создаем новый экземпляр класса GostSymmetricAlgorithm, представляющего алгоритм симметричного шифрования на основе ГОСТ 28147-89
-            using (var сipherGost = new Gost_28147_89_SymmetricAlgorithm())
+            using (var cipherGost = new Gost_28147_89_SymmetricAlgorithm())
             {
                 // 2.3. Устанавливаем алгоритм шифрования, который мы использовали для шифрования данных
-                encryptedElement.EncryptionMethod = new EncryptionMethod(сipherGost.AlgorithmName);
+                encryptedElement.EncryptionMethod = new EncryptionMethod(cipherGost.AlgorithmName);
 
                 // 3. Шифруем данные переданного элемента
                 // Если вам нужно зашифровать только содержимое элемента, а не сам элемент, передайте в качестве третьего аргумента 'true'
-                byte[] encryptedData = encryptedXml.EncryptData(element, сipherGost, false);
+                byte[] encryptedData = encryptedXml.EncryptData(element, cipherGost, false);
 
                 foreach (var certificate in certificates)
                 {
@@ -98,19 +98,19 @@ namespace CryptXml {
                     //4.2. Выполняем шифрования
                     // В следующей строке в качестве первого аргумента укажите симметричный алгоритм
                     // в качестве второго - асимметричный(публичный ключ получателя)
-                    byte[] encryptedKey = GostEncryptedXml.EncryptKey(сipherGost, publicKey);
+                    byte[] encryptedKey = GostEncryptedXml.EncryptKey(cipherGost, publicKey);
 
                     // 6. Создаем и инициализируем экземпляр класса EncryptedKey
-                    var encryptedKey2 = new EncryptedKey();
+                    var encryptedKeyElement = new EncryptedKey();
                     // 6.1. Устанавливаем зашифрованный симметричный ключ
-                    encryptedKey2.CipherData = new CipherData(encryptedKey);
-                    encryptedKey2.EncryptionMethod = new EncryptionMethod("urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2012-256");
+                    encryptedKeyElement.CipherData = new CipherData(encryptedKey);
+                    encryptedKeyElement.EncryptionMethod = new EncryptionMethod("urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2012-256");
                     
-                    encryptedKey2.AddReference(new DataReference { Uri = "#" + encryptedElement.Id });
-                    encryptedKey2.KeyInfo.AddClause(new KeyInfoX509Data(certificate));
+                    encryptedKeyElement.AddReference(new DataReference { Uri = "#" + encryptedElement.Id });
+                    encryptedKeyElement.KeyInfo.AddClause(new KeyInfoX509Data(certificate));
 					
                     // 8. Добавляем KeyInfoEncryptedKey, который представляет собой EncryptedKey для EncryptedData
-					encryptedElement.KeyInfo.AddClause(new KeyInfoEncryptedKey(encryptedKey2));
+					encryptedElement.KeyInfo.AddClause(new KeyInfoEncryptedKey(encryptedKeyElement));
                 }
                 encryptedElement.CipherData.CipherValue = encryptedData;
 

@@ -169,13 +169,13 @@ namespace CryptXml
                 if (containerName.Any() == false) throw new Exception("Неверный параметр. Пустая строка имени котейнера");
                 var password = new string(pchPassword);
 
-                using (var ss = new SecureString())
+                using (var secureString = new SecureString())
                 {
                     var cspParametrs = new CspParameters
                     {
                         KeyContainerName = containerName,
                         ProviderType = (int)ProviderType.CryptoPro_2012_512,
-                        KeyPassword = ss
+                        KeyPassword = secureString
                     };
                     Array.ForEach(password.ToArray(), cspParametrs.KeyPassword.AppendChar);
 
