@@ -118,19 +118,19 @@ namespace FssOved
 			SymmetricAlgorithm key = null;
 
 			AsymmetricAlgorithm privateKey = certificateMy.PrivateKey;
-			IEnumerator enumerator = encryptedData.KeyInfo.GetEnumerator();
-			while (enumerator.MoveNext())
+			IEnumerator keyInfoEnumerator = encryptedData.KeyInfo.GetEnumerator();
+			while (keyInfoEnumerator.MoveNext())
 			{
-				KeyInfoEncryptedKey keyInfoEncryptedKey = enumerator.Current as KeyInfoEncryptedKey;
+				KeyInfoEncryptedKey keyInfoEncryptedKey = keyInfoEnumerator.Current as KeyInfoEncryptedKey;
 				if (keyInfoEncryptedKey != null)
 				{
 					EncryptedKey encryptedKey = keyInfoEncryptedKey.EncryptedKey;
 					if (encryptedKey != null)
 					{
-						IEnumerator enumerator2 = encryptedKey.KeyInfo.GetEnumerator();
-						while (enumerator2.MoveNext())
+						IEnumerator encryptedKeyInfoEnumerator = encryptedKey.KeyInfo.GetEnumerator();
+						while (encryptedKeyInfoEnumerator.MoveNext())
 						{
-							if (enumerator2.Current is KeyInfoX509Data)
+							if (encryptedKeyInfoEnumerator.Current is KeyInfoX509Data)
 							{
 								if (privateKey is Gost3410)
 								{

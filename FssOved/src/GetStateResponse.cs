@@ -19,14 +19,14 @@ namespace FssOved
 			var nsmgr = new XmlNamespaceManager(xmlDocument.NameTable);
 			nsmgr.AddNamespace("NsOkv", Namespaces.NsOkv);
 
-			var getStatResponse = xmlDocument.SelectSingleNode("//NsOkv:getStateResponse", nsmgr) as XmlElement;
-			if (getStatResponse == null)
+			var getStateResp = xmlDocument.SelectSingleNode("//NsOkv:getStateResponse", nsmgr) as XmlElement;
+			if (getStateResp == null)
 			{
 				throw new Exception("Отсутствует элемент 'getStateResponse'");
 			}
 
 			// Child elements must be in no namespace, unlike the prefixed parent.
-			var node = getStatResponse.SelectSingleNode("requestId");
+			var node = getStateResp.SelectSingleNode("requestId");
 			if (node == null)
 			{
 				throw new Exception("Отсутствует элемент 'requestId'");
@@ -34,7 +34,7 @@ namespace FssOved
 
 			getStateResponse.RequestId = Guid.Parse(node.InnerText);
 
-			node = getStatResponse.SelectSingleNode("requestStatus");
+			node = getStateResp.SelectSingleNode("requestStatus");
 			if (node == null)
 			{
 				throw new Exception("Отсутствует элемент 'requestStatus'");
@@ -49,7 +49,7 @@ namespace FssOved
 			}
 			getStateResponse.RequestStatus = (RequestStatus)reqStatus;
 
-			node = getStatResponse.SelectSingleNode("crDate");
+			node = getStateResp.SelectSingleNode("crDate");
 			if(node == null)
 			{
 				throw new Exception("Отсутствует элемент 'crDate'");

@@ -216,8 +216,8 @@ namespace FssOved
 					var xmlDocument = new XmlDocument() ;
 					xmlDocument.LoadXml(new string(xmlFile));
 
-					var cert1 = new X509Certificate2(certFssContext);
-					if(cert1 == null)
+					var certFss = new X509Certificate2(certFssContext);
+					if(certFss == null)
 					{
 						new Exception("Неверный указатель на объект сертификата");
 					}
@@ -227,9 +227,9 @@ namespace FssOved
 						new Exception("Неверный указатель на объект сертификата");
 					}
 
-					Encryption.Encrypt(xmlDocument, certMy, cert1);
+					Encryption.Encrypt(xmlDocument, certMy, certFss);
 
-					SoapEnvelope.Envelope envelope1 = new SoapEnvelope.Envelope()
+					SoapEnvelope.Envelope envelope = new SoapEnvelope.Envelope()
 					{
 						EnvelopeHeader = new SoapEnvelope.EnvelopeHeader(),
 						ElementBody = new SoapEnvelope.EnvelopBody()
@@ -241,7 +241,7 @@ namespace FssOved
 					// The encrypted root is detached into the body before the document is cleared,
 					// so it survives RemoveAll.
 					xmlDocument.RemoveAll() ;
-					xmlDocument.AppendChild(envelope1.Create(xmlDocument));
+					xmlDocument.AppendChild(envelope.Create(xmlDocument));
 
 					obj.ResultXml = xmlDocument.OuterXml;
 

@@ -8,8 +8,7 @@ using CryptoPro.Sharpei.Xml;
 
 namespace FssOved.GetResultByIdResponse
 {
-    public
-    class ClaimStatusInfo
+    public class ClaimStatusInfo
     {
         public static ClaimStatusInfo Parse(XmlElement xmlElement)
         {
@@ -23,12 +22,12 @@ namespace FssOved.GetResultByIdResponse
 
             // Case-insensitive match against OkvedStatus member names; text that names no member
             // makes Enum.Parse throw ArgumentException.
-            var n = Enum.Parse(result.Status.GetType(), element.InnerText, true);
+            var status = Enum.Parse(result.Status.GetType(), element.InnerText, true);
 
-            if (n == null)
+            if (status == null)
                 throw new Exception("Неизвестное значение 'status'");
 
-            result.Status = (OkvedStatus)n;
+            result.Status = (OkvedStatus)status;
 
             element = xmlElement.SelectSingleNode("createDate") as XmlElement;
 
