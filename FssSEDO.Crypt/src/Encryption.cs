@@ -22,14 +22,14 @@ namespace FssSEDO.Crypt
 
                 byte[] key = null;
 
-                var key2 = certificateFss.GetPublicKeyAlgorithm();
+                var publicKey = certificateFss.GetPublicKeyAlgorithm();
 
-                if (key2 is Gost_R3410_2012_256_AsymmetricAlgorithm)
+                if (publicKey is Gost_R3410_2012_256_AsymmetricAlgorithm)
                 {
                     symmetricAlgorithm.CipherOid = "1.2.643.7.1.2.5.1.1";
                 }
 
-                key = GostEncryptedXml.EncryptKey(symmetricAlgorithm, (GostAsymmetricAlgorithm)key2);
+                key = GostEncryptedXml.EncryptKey(symmetricAlgorithm, (GostAsymmetricAlgorithm)publicKey);
 
                 if (key == null)
                     throw new Exception();
@@ -41,21 +41,21 @@ namespace FssSEDO.Crypt
                 var encryptedKey = new EncryptedKey();
                 encryptedKey.CipherData = new CipherData(key);
 
-                encryptedKey.EncryptionMethod = new EncryptionMethod(key2 is Gost_R3410_2012_256_AsymmetricAlgorithm ? "urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2012-256" : "urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2001");
+                encryptedKey.EncryptionMethod = new EncryptionMethod(publicKey is Gost_R3410_2012_256_AsymmetricAlgorithm ? "urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2012-256" : "urn:ietf:params:xml:ns:cpxmlsec:algorithms:transport-gost2001");
                 var keyInfoX509Data = new KeyInfoX509Data(certificateFss);
                 encryptedKey.KeyInfo.AddClause(keyInfoX509Data);
 
-                var encryptedData2 = new EncryptedData()
+                var encryptedElement = new EncryptedData()
                 {
                     Type = "http://www.w3.org/2001/04/xmlenc#Element",
                     EncryptionMethod = new EncryptionMethod("urn:ietf:params:xml:ns:cpxmlsec:algorithms:gost28147"),
                     KeyInfo = new KeyInfo()
                 };
 
-                encryptedData2.KeyInfo.AddClause(new KeyInfoEncryptedKey(encryptedKey));
-                encryptedData2.CipherData.CipherValue = encryptedData;
+                encryptedElement.KeyInfo.AddClause(new KeyInfoEncryptedKey(encryptedKey));
+                encryptedElement.CipherData.CipherValue = encryptedData;
 
-                EncryptedXml.ReplaceElement(element, encryptedData2, false);
+                EncryptedXml.ReplaceElement(element, encryptedElement, false);
             }
         }
 

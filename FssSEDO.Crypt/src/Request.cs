@@ -4,6 +4,7 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
+using GostCryptography.Base;
 using GostCryptography.Gost_R3410;
 
 namespace FssSEDO.Crypt
@@ -20,15 +21,15 @@ namespace FssSEDO.Crypt
             var xmlNamespaceManager = new XmlNamespaceManager(xmlDocument.NameTable);
             xmlNamespaceManager.AddNamespace("sedo", Namespaces.SedoV1);
 
-            var guid = "http://eln.fss.ru/actor/recipient/" + ogrn;
-            var envelopeId = "OGRN_" + ogrn;
+            var actor = "http://eln.fss.ru/actor/recipient/" + ogrn;
+            var bodyId = "OGRN_" + ogrn;
             var envelope = xmlDocument.CreateElement("soapenv", "Envelope", Namespaces.NsEnvelope);
             envelope.SetAttribute("xmlns:ds", Namespaces.NsdDs);
             envelope.SetAttribute("xmlns:wsse", Namespaces.NsWsse);
 
             var body = xmlDocument.CreateElement("soapenv", "Body", Namespaces.NsEnvelope);
             body.SetAttribute("xmlns:wsu", Namespaces.NsWsu);
-            body.SetAttribute("Id", Namespaces.NsWsu, envelopeId);
+            body.SetAttribute("Id", Namespaces.NsWsu, bodyId);
             body.AppendChild(xmlDocument.DocumentElement);
             var header = xmlDocument.CreateElement("soapenv", "Header", Namespaces.NsEnvelope);
 
@@ -38,12 +39,12 @@ namespace FssSEDO.Crypt
             
             var security = xmlDocument.CreateElement("wsse", "Security", Namespaces.NsWsse);
 
-            security.SetAttribute("actor", Namespaces.NsEnvelope, guid);
+            security.SetAttribute("actor", Namespaces.NsEnvelope, actor);
 
             var binarySecurityToken = xmlDocument.CreateElement("wsse", "BinarySecurityToken", Namespaces.NsWsse);
             binarySecurityToken.SetAttribute("EncodingType", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-soap-message-security-1.0#Base64Binary");
             binarySecurityToken.SetAttribute("ValueType", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-x509-token-profile-1.0#X509v3");
-            binarySecurityToken.SetAttribute("Id", Namespaces.NsWsu, guid);
+            binarySecurityToken.SetAttribute("Id", Namespaces.NsWsu, actor);
             binarySecurityToken.InnerText = Convert.ToBase64String(certInsurer.Export(X509ContentType.Cert));
             security.AppendChild(binarySecurityToken);
             header.AppendChild(security);
@@ -51,7 +52,7 @@ namespace FssSEDO.Crypt
             envelope.AppendChild(body);
             xmlDocument.AppendChild(envelope);
             
-            var signature = Signature.Sign( xmlDocument.DocumentElement, certInsurer, envelopeId, guid, mchdId);
+            var signature = Signature.Sign( xmlDocument.DocumentElement, certInsurer, bodyId, actor, mchdId);
             security.AppendChild(signature);
         }
 
@@ -68,7 +69,7 @@ namespace FssSEDO.Crypt
                 var cspParameters = new CspParameters
                 {
                     KeyContainerName = insurerContainerName,
-                    ProviderType = 80,
+                    ProviderType = (int)ProviderType.CryptoPro_2012_512,
                     KeyPassword = secureString
                 };
 

@@ -65,14 +65,14 @@ namespace FssSEDO.Crypt
 
             var keyInfo = new KeyInfo();
 
-            var securityTokenReference = xmlElement.OwnerDocument.CreateElement("wsse", "Reference", Namespaces.NsWsse);
-            securityTokenReference.SetAttribute("URI", "#" + actor);
-            var securityTokenReference2 = xmlElement.OwnerDocument.CreateElement("wsse", "SecurityTokenReference", Namespaces.NsWsse);
-            securityTokenReference2.AppendChild(securityTokenReference);
-            var securityTokenReference3 = xmlElement.OwnerDocument.CreateElement("wsse", "SecurityTokenReference2", Namespaces.NsWsse);
-            securityTokenReference3.AppendChild(securityTokenReference2);
+            var tokenReference = xmlElement.OwnerDocument.CreateElement("wsse", "Reference", Namespaces.NsWsse);
+            tokenReference.SetAttribute("URI", "#" + actor);
+            var securityTokenReference = xmlElement.OwnerDocument.CreateElement("wsse", "SecurityTokenReference", Namespaces.NsWsse);
+            securityTokenReference.AppendChild(tokenReference);
+            var keyInfoElement = xmlElement.OwnerDocument.CreateElement("wsse", "SecurityTokenReference2", Namespaces.NsWsse);
+            keyInfoElement.AppendChild(securityTokenReference);
 
-            keyInfo.LoadXml(securityTokenReference3);
+            keyInfo.LoadXml(keyInfoElement);
 
             signedXml.KeyInfo = keyInfo;
             signedXml.SignedInfo.CanonicalizationMethod = xmlDsigExcC14NTransform.Algorithm;
@@ -95,18 +95,18 @@ namespace FssSEDO.Crypt
             xmlNamespaceManager.AddNamespace("SOAP-ENV", Namespaces.NsEnvelope);
             xmlNamespaceManager.AddNamespace("wsse", Namespaces.NsWsse);
 
-            var headerElement = xmlDocument.SelectSingleNode(@"//SOAP-ENV:Envelope/SOAP-ENV:Header/wsse:Security", xmlNamespaceManager);
+            var securityElement = xmlDocument.SelectSingleNode(@"//SOAP-ENV:Envelope/SOAP-ENV:Header/wsse:Security", xmlNamespaceManager);
 
-            if (headerElement == null)
+            if (securityElement == null)
                 throw new Exception("Отсутствует элемент 'Security'.");
 
-            var binarySecurityTokenElement = headerElement.SelectSingleNode(@"./wsse:BinarySecurityToken", xmlNamespaceManager);
+            var binarySecurityTokenElement = securityElement.SelectSingleNode(@"./wsse:BinarySecurityToken", xmlNamespaceManager);
             if (binarySecurityTokenElement == null)
                 throw new Exception("Отсутствует элемент 'BinarySecurityToken'.");
 
             xmlNamespaceManager.AddNamespace("ds", Namespaces.NsdDs);
 
-            var envelopeSignatureElement = headerElement.SelectSingleNode(@"./ds:Signature", xmlNamespaceManager) as XmlElement;
+            var envelopeSignatureElement = securityElement.SelectSingleNode(@"./ds:Signature", xmlNamespaceManager) as XmlElement;
 
             if (envelopeSignatureElement == null)
                 throw new Exception("Отсутствует элемент 'Signature'.");
@@ -140,9 +140,9 @@ namespace FssSEDO.Crypt
             var nameSpaceManager = new XmlNamespaceManager(nameTable);
             nameSpaceManager.AddNamespace("wsu", Namespaces.NsWsu);
 
-            var e = document.SelectNodes("//*[@wsu:Id='" + idValue + "' or @wsu:ID='" + idValue + "' or @wsu:ID='" + idValue + "']", nameSpaceManager);
+            var elements = document.SelectNodes("//*[@wsu:Id='" + idValue + "' or @wsu:ID='" + idValue + "' or @wsu:ID='" + idValue + "']", nameSpaceManager);
 
-            return (e.Count == 1) ? (XmlElement)e.Item(0) : null;
+            return (elements.Count == 1) ? (XmlElement)elements.Item(0) : null;
         }
     }
 }
