@@ -48,7 +48,8 @@ namespace Security.Tests
 		}
 
 		/// <summary>
-		/// O5 then O6: the request sent to the gateway and its answer parsed; the transport id.
+		/// SendOkvedConfirmRequest then ParseOkvedConfirmResponse: the request sent to the gateway and its
+		/// answer parsed; the transport id.
 		/// </summary>
 		private static string Confirm(int handle, out int status, out string date)
 		{
